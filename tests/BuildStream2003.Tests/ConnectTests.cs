@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using BuildStream2003;
 using VisualStudio;
 using Xunit;
 
