@@ -52,7 +52,7 @@ namespace BuildStream2003
       SetupBuildStreamStore();
       string buildLogPath = Path.Combine(m_buildStreamStore, "BuildLog.txt");
       // Opens in append mode, so each build adds to the existing log.
-      StreamWriter fp = new StreamWriter(buildLogPath, true, System.Text.Encoding.UTF8);
+      using StreamWriter fp = new StreamWriter(buildLogPath, true, System.Text.Encoding.UTF8);
 
       // LastBuildInfo is the number of projects that failed in the last build, so any value above
       // zero logs errors instead of storing a revision.

@@ -61,6 +61,16 @@ namespace BuildStream2003.Tests
     }
 
     [Fact]
+    public void FailedRevisionStoreReleasesLog()
+    {
+      // Two outputs named A.dll cannot share one revision folder.
+      Directory.CreateDirectory(Path.Combine(m_solutionFolder, "C/A"));
+      Assert.ThrowsAny<Exception>(() => Host.Main(new[] { Path.Combine(m_solutionFolder, "App.sln"), "build", Path.Combine(m_solutionFolder, "A"), Path.Combine(m_solutionFolder, "C/A") }));
+
+      File.Open(Repository("BuildLog.txt"), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
+    }
+
+    [Fact]
     public void UnchangedBuildIsLoggedWithoutRevision()
     {
       Run("build");
