@@ -118,10 +118,10 @@ namespace BuildStream2003
   
     private int StoreBuildRevision(ArrayList paths)
     {
-      int lastBuildInfo = LastBuildInfo();
+      int lastBuildRevision = LastBuildInfo();
       // -1 means LastBuildInfo.txt does not exist yet, so numbering starts at 0; otherwise the
       // stored revision 4 yields revision 5.
-      if (lastBuildInfo == -1)
+      if (lastBuildRevision == -1)
       {
         string revisionPath = PrepareRevision(paths, 0);
         CopyFiles(paths, revisionPath);
@@ -129,9 +129,9 @@ namespace BuildStream2003
       }
       else
       {
-        string revisionPath = PrepareRevision(paths, lastBuildInfo + 1);
+        string revisionPath = PrepareRevision(paths, lastBuildRevision + 1);
         CopyFiles(paths, revisionPath);
-        return lastBuildInfo + 1;
+        return lastBuildRevision + 1;
       }
     }
 
@@ -161,7 +161,7 @@ namespace BuildStream2003
       return lastBuildRevision;
     }
 
-    private string PrepareRevision(ArrayList paths, int lastRevision)
+    private string PrepareRevision(ArrayList paths, int revisionNumber)
     {
       string lastInfoPath = Path.Combine(m_buildStreamStore, "LastBuildInfo.txt");
       // Overwrites the file, so it only ever holds the newest revision line. Its first ';' field
@@ -170,12 +170,12 @@ namespace BuildStream2003
       string[] names = new string[paths.Count];
       for (int i = 0; i < paths.Count; i++) names[i] = Path.GetFileName((string)paths[i]);
       string namesString = String.Join(",", names);
-      fp.WriteLine(lastRevision + ";" + m_dtBuildStart + ";" + namesString);
+      fp.WriteLine(revisionNumber + ";" + m_dtBuildStart + ";" + namesString);
       fp.Close();
 
       // Zero padding keeps folder names sorting in numeric order, e.g. revision 5 becomes
       // "00000005".
-      string revision = lastRevision.ToString().PadLeft(8, '0');
+      string revision = revisionNumber.ToString().PadLeft(8, '0');
       string revisionDirectory = Path.Combine(m_buildStreamStore, revision);
       Directory.CreateDirectory(revisionDirectory);
       return revisionDirectory;
